@@ -1,0 +1,8 @@
+namespace DRAVEVIA.CIU.Common
+{
+    public enum AppPlatform
+    {
+        Windows_NT,
+        Unix,
+    }
+}
