@@ -548,13 +548,12 @@ namespace DRAVEVIA.CIU.NmsContexts
 
         public byte[] GetNetworkStatus()
         {
-            // Byte ranges per device are cameras 140-189, switches 190-209 and computers 210-229.
-            // These fit inside the 240-byte buffer made in the constructor.
+            // Byte ranges per device are cameras 140-189, switches 190-209, computers 210-229 and
+            // upses 230-239. These fit inside the 240-byte buffer made in the constructor.
             var cameraAlarm = UpdateAlarms(m_CameraManager.GetNmsAlarms(), 140, 189);
             var switchAlarm = UpdateAlarms(m_SwitchManager.GetNmsAlarms(), 190, 209);
             var computerAlarm = UpdateAlarms(m_ComputerManager.GetNmsAlarms(), 210, 229);
-            // UPS alarms are not gathered, so byte 83 is always sent as 0.
-            byte upsAlarm = 0;
+            var upsAlarm = UpdateAlarms(m_UpsManager.GetNmsAlarms(), 230, 239);
 
             m_MsgAlarms.SetByte(80, cameraAlarm);
             m_MsgAlarms.SetByte(81, switchAlarm);
