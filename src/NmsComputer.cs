@@ -228,7 +228,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 				// The walk OID has a leading dot, while the prefix filters and lookups compare
 				// against OIDs without it.
 				var variables = SnmpWalk(".1.3.6.1.2.1.2.2.1");
-				foreach(var network in variables.Where(s=>s.Id.ToString().StartsWith("1.3.6.1.2.1.2.2.1.1")))
+				foreach(var network in variables.Where(s=>s.Id.ToString().StartsWith("1.3.6.1.2.1.2.2.1.1.")))
 				{
 					var index = network.Data.ToString();
 					// Only interfaces whose index maps to the configured host address are added,

@@ -178,7 +178,7 @@ namespace DRAVEVIA.CIU.NmsContexts
                 IList<Variable> variables = SnmpWalk(".1.3.6.1.2.1.2.2.1");
 
                 // Step 1. find port indexs
-                IEnumerable<Variable> port_indexes = variables.Where((v) => { return v.Id.ToString().StartsWith("1.3.6.1.2.1.2.2.1.1"); });
+                IEnumerable<Variable> port_indexes = variables.Where((v) => { return v.Id.ToString().StartsWith("1.3.6.1.2.1.2.2.1.1."); });
                 foreach (Variable var in port_indexes)
                 {
                     string index = var.Data.ToString();
@@ -290,7 +290,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             }
             if (this.Config.AlarmTemperature != 0 && data.AlarmHighTemperature(this.Config.AlarmTemperature))
             {
-                alarms |= Alarms.HighStorageUtilization;
+                alarms |= Alarms.HighTemperature;
             }
 
             return (byte)alarms;

@@ -26,7 +26,7 @@ tcp() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 snmp_up() { snmpget -v2c -c public -r 0 -t 1 127.0.0.1:1161 1.3.6.1.2.1.1.5.0 >/dev/null 2>&1; }
 
 if ! snmp_up; then
-    snmpd -C -c "$here/snmpd.conf" -Lf "$run/snmpd.log" -p "$run/snmpd.pid" udp:127.0.0.1:1161
+    snmpd -C -m "" -c "$here/snmpd.conf" -Lf "$run/snmpd.log" -p "$run/snmpd.pid" udp:127.0.0.1:1161
 fi
 
 if ! tcp 1883; then
