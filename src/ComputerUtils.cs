@@ -15,19 +15,20 @@ namespace DRAVEVIA.CIU.NmsContexts
             // Connects to the WMI namespace on the remote host with the given account, then reads
             // the Win32_OperatingSystem class; Get must succeed before method parameters can be
             // read.
-            var mgmtClas = new ManagementClass(new ManagementScope($@"\\{ip}\root\cimv2", connOptions), new ManagementPath("Win32_OperatingSystem"), null);
+            using var mgmtClas = new ManagementClass(new ManagementScope($@"\\{ip}\root\cimv2", connOptions), new ManagementPath("Win32_OperatingSystem"), null);
             mgmtClas.Get();
             // Shutdown requires the caller's privileges to be enabled on the connection, so this
             // must be set before the method is invoked.
             mgmtClas.Scope.Options.EnablePrivileges = true;
-            var inParams = mgmtClas.GetMethodParameters("Win32Shutdown");
+            using var inParams = mgmtClas.GetMethodParameters("Win32Shutdown");
             inParams["Flags"] = "6";
             inParams["Reserved"] = "0";
             // Win32Shutdown is an instance method, so it is invoked on every operating system
             // instance returned, with the same parameters.
-            foreach (ManagementObject process in mgmtClas.GetInstances())
+            using var instances = mgmtClas.GetInstances();
+            foreach (ManagementObject process in instances)
             {
-                process.InvokeMethod("Win32Shutdown", inParams, null);
+                using (process) process.InvokeMethod("Win32Shutdown", inParams, null);
             }
         }
     }

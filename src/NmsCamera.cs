@@ -160,8 +160,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 		{
 			// Only the caller that raises the counter from 0 to 1 proceeds; concurrent calls
 			// return false. Both reboot methods share this counter.
-			Interlocked.Increment(ref m_RebootFlag);
-			if (1 != m_RebootFlag)
+			if (1 != Interlocked.Increment(ref m_RebootFlag))
 			{
 				Logger.Warn("Camrea:" + Id + " is rebooting.");
 				return false;
@@ -189,8 +188,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 
         public async Task<bool> Reboot_Https()
         {
-            Interlocked.Increment(ref m_RebootFlag);
-            if (1 != m_RebootFlag)
+            if (1 != Interlocked.Increment(ref m_RebootFlag))
             {
                 Logger.Warn("Camrea:" + Id + " is rebooting.");
                 return false;
@@ -214,7 +212,7 @@ namespace DRAVEVIA.CIU.NmsContexts
                     using(var http = new HttpClient(handler)){
 						Logger.Info("Call start:" + httpUrl.Uri.ToString() + ".");
                         var response = await http.GetAsync(httpUrl.Uri);
-						Logger.Info($"Call complete:Status:{response.StatusCode},Content:{response.Content.ToString()}.");
+						Logger.Info($"Call complete:Status:{response.StatusCode},Content:{await response.Content.ReadAsStringAsync()}.");
                         return response.StatusCode == HttpStatusCode.OK;
                     }
                 }

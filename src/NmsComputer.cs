@@ -425,8 +425,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             }
 
 			// Only the first concurrent caller runs the reboot; the others log and return.
-			System.Threading.Interlocked.Increment(ref m_RebootFlag);
-			if(1 != m_RebootFlag)
+			if(1 != System.Threading.Interlocked.Increment(ref m_RebootFlag))
 			{
 				Logger.Debug("Already rebooting.");
 				return;

@@ -386,9 +386,12 @@ namespace DRAVEVIA.CIU.NmsContexts
                     throw new Exception(Messenger.GetErrorMessage(id));
                 }
 
+                request = new GetRequestMessage(
+                    VersionCode.V3, Messenger.NextMessageId, Messenger.NextRequestId,
+                    user, context, list, priv, Messenger.MaxMessageSize, response);
                 response = request.GetResponse(timeout, receiver);
             }
-            else if (response.Pdu().ErrorStatus.ToInt32() != 0) // detect SNMP status
+            if (response.Pdu().ErrorStatus.ToInt32() != 0) // detect SNMP status
             {
                 throw ErrorException.Create(
                     "error in response",
@@ -466,7 +469,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             {
                 new Variable(oid, data)
             };
-            return Messenger.SetAsync(VersionCode.V1, receiver, community, vList);
+            return Messenger.SetAsync(VersionCode.V1, receiver, community, vList).WaitAsync(TimeSpan.FromMilliseconds(timeout));
         }
 
         public static Task<IList<Variable>> SnmpSet2(IPEndPoint receiver,
@@ -479,7 +482,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             {
                 new Variable(oid, data),
             };
-            return Messenger.SetAsync(VersionCode.V2, receiver, community, vList);
+            return Messenger.SetAsync(VersionCode.V2, receiver, community, vList).WaitAsync(TimeSpan.FromMilliseconds(timeout));
         }
 
         public static async Task<IList<Variable>> SnmpSet3(IPEndPoint receiver,
@@ -492,7 +495,7 @@ namespace DRAVEVIA.CIU.NmsContexts
                 new Variable(oid, data),
             };
 
-            var report = await Messenger.GetNextDiscovery(SnmpType.SetRequestPdu).GetResponseAsync(receiver);
+            var report = await Messenger.GetNextDiscovery(SnmpType.SetRequestPdu).GetResponseAsync(receiver).WaitAsync(TimeSpan.FromMilliseconds(timeout));
             var request = new SetRequestMessage(VersionCode.V3,
                 Messenger.NextMessageId,
                 Messenger.NextRequestId,
@@ -502,7 +505,7 @@ namespace DRAVEVIA.CIU.NmsContexts
                 priv,
                 Messenger.MaxMessageSize,
                 report);
-            var response = await request.GetResponseAsync(receiver);
+            var response = await request.GetResponseAsync(receiver).WaitAsync(TimeSpan.FromMilliseconds(timeout));
             if (response is ReportMessage)
             {
                 if (response.Pdu().Variables.Count == 0)
@@ -525,9 +528,9 @@ namespace DRAVEVIA.CIU.NmsContexts
                     priv,
                     Messenger.MaxMessageSize,
                     response);
-                response = await request.GetResponseAsync(receiver);
+                response = await request.GetResponseAsync(receiver).WaitAsync(TimeSpan.FromMilliseconds(timeout));
             }
-            else if (response.Pdu().ErrorStatus.ToInt32() != 0) // detect SNMP status
+            if (response.Pdu().ErrorStatus.ToInt32() != 0) // detect SNMP status
             {
                 throw ErrorException.Create(
                     "error in response", receiver.Address, response);

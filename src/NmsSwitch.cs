@@ -298,10 +298,9 @@ namespace DRAVEVIA.CIU.NmsContexts
 
         public async Task<bool> PoeRestart(string port, string oid)
         {
-            // Only a caller that reads the counter as 1 after its own increment proceeds. Other
-            // concurrent callers get false without touching the port.
-            Interlocked.Increment(ref m_RebootFlag);
-            if (m_RebootFlag != 1)
+            // Only a caller whose own increment returns 1 proceeds. Other concurrent callers get
+            // false without touching the port.
+            if (Interlocked.Increment(ref m_RebootFlag) != 1)
             {
                 // already rebooting...
                 Logger.Warn("Switch " + this.Id + " poe is rebooting, Port:" + port + ".");

@@ -35,8 +35,10 @@ namespace System.Management
 
     public class InvokeMethodOptions { }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
+        public void Dispose() { }
+
         internal readonly OrderedDictionary<string, object> Properties = new OrderedDictionary<string, object>();
 
         public object this[string propertyName]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Xunit;
 
@@ -58,6 +59,26 @@ namespace DRAVEVIA.CIU.NmsContexts.Tests
             Assert.True(seenOff);
             Assert.True(Log.WaitFor("Camera 3 force 1 by POE success."));
             Assert.Equal("2", Snmpget(PoeOid));
+        }
+
+        [Theory]
+        [InlineData("2")]
+        [InlineData("3")]
+        public void PoeRebootOfASilentSwitchFailsWithinItsSetTimeout(string version)
+        {
+            var context = Context(root =>
+            {
+                var sw = Settings.Element(root, "NmsSwitchConfig");
+                sw.Element("Port").Value = "1162";
+                sw.Element("SetTimeout").Value = "500";
+                sw.Element("Version").Value = version;
+                sw.Element("Version").AddAfterSelf(Settings.Element(root, "NmsComputerConfig").Elements()
+                    .Where(e => e.Name.LocalName is "User" or "EnableAuthentication" or "Authentication" or "AuthPhrase"));
+            });
+
+            context.ChannelReceive("ciu/nms/force", Log.Force(3, 1));
+
+            Assert.True(Log.WaitFor("Camera 3 force 1 by POE fail.", 2500));
         }
 
         [Fact]
