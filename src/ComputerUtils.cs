@@ -5,12 +5,12 @@ namespace DRAVEVIA.CIU.NmsContexts
 {
     class ComputerUtils
     {
-        public static void ForceReboot(string ip, string user, string passwrod)
+        public static void ForceReboot(string ip, string user, string password)
         {
             var connOptions = new ConnectionOptions()
             {
                 Username = user,
-                Password = passwrod,
+                Password = password,
             };
             // Connects to the WMI namespace on the remote host with the given account, then reads
             // the Win32_OperatingSystem class; Get must succeed before method parameters can be
@@ -26,9 +26,9 @@ namespace DRAVEVIA.CIU.NmsContexts
             // Win32Shutdown is an instance method, so it is invoked on every operating system
             // instance returned, with the same parameters.
             using var instances = mgmtClas.GetInstances();
-            foreach (ManagementObject process in instances)
+            foreach (ManagementObject operatingSystem in instances)
             {
-                using (process) process.InvokeMethod("Win32Shutdown", inParams, null);
+                using (operatingSystem) operatingSystem.InvokeMethod("Win32Shutdown", inParams, null);
             }
         }
     }

@@ -224,7 +224,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 		private void GetStatus_Adapters(NmsMsgBody_COMPUTER body)
 		{
 			try{
-				var dicNetwork = BrowserIpAdEntIfIndex();
+				var dicNetwork = BrowseIpAdEntIfIndex();
 				// The walk OID has a leading dot, while the prefix filters and lookups compare
 				// against OIDs without it.
 				var variables = SnmpWalk(".1.3.6.1.2.1.2.2.1");
@@ -338,7 +338,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 		/// Maps interface index to address using the trailing four OID parts of each row, which
 		/// form the address. Only rows whose address equals Config.Host exactly are kept.
 		/// </summary>
-		private Dictionary<string, string> BrowserIpAdEntIfIndex()
+		private Dictionary<string, string> BrowseIpAdEntIfIndex()
 		{
 			var dic = new Dictionary<string, string>();
 			var items = SnmpWalk(".1.3.6.1.2.1.4.20.1.2");

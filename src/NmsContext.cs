@@ -247,7 +247,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             if (m_Settings.Forcing.IsCameraForcing((int)m_MsgForce.Index))
             {
                 m_Logger.Info($"Force camera: {m_MsgForce.Index}-{m_MsgForce.Value}.");
-                FroceCamera(m_MsgForce.Index, m_MsgForce.Value);
+                ForceCamera(m_MsgForce.Index, m_MsgForce.Value);
             }
             else if (m_Settings.Forcing.IsComputerForcing((int)m_MsgForce.Index))
             {
@@ -297,7 +297,7 @@ namespace DRAVEVIA.CIU.NmsContexts
         /// This is async void, so the caller does not wait for it. Every exception has to be caught
         /// inside, or it would reach the synchronization context unobserved.
         /// </summary>
-        private async void FroceCamera(int index, int value)
+        private async void ForceCamera(int index, int value)
         {
             var camera = m_CameraManager.GetEntityByForceIndex(index) as NmsCamera;
             if (camera == null)

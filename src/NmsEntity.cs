@@ -62,7 +62,7 @@ namespace DRAVEVIA.CIU.NmsContexts
         private int m_Repetitions;
 
         private int m_PingTimeout;
-        private int m_PintRetryTimes;
+        private int m_PingRetryTimes;
 
         private int m_UpdateInterval;
 
@@ -129,7 +129,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             }
 
             m_PingTimeout = config.PingTimeout;
-            m_PintRetryTimes = config.PingRetryTimes;
+            m_PingRetryTimes = config.PingRetryTimes;
             m_GetTimeout = config.GetTimeout;
             m_WalkTimeout = config.WalkTimeout;
             m_SetTimeout = config.SetTimeout;
@@ -254,7 +254,7 @@ namespace DRAVEVIA.CIU.NmsContexts
         /// <returns>true：在线  false：离线</returns>
         protected bool Online()
         {
-            var tryTimes = Math.Max(1, m_PintRetryTimes);
+            var tryTimes = Math.Max(1, m_PingRetryTimes);
             for (var i = 0; i < tryTimes; i++)
             {
                 // 已经在线，直接返回

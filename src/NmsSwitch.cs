@@ -193,71 +193,71 @@ namespace DRAVEVIA.CIU.NmsContexts
                 // Step2. get port response
                 foreach (NetworkInterface port in body.NetworkInterfaces)
                 {
-                    Variable pot_item;
+                    Variable port_item;
                     // Cell OIDs take the form "<table entry>.<column>.<port index>", so column 2
                     // of port 3 is "1.3.6.1.2.1.2.2.1.2.3". A missing cell leaves that field
                     // unset.
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.2." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.2." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.Description = pot_item.Data.ToString().Trim(new char[] { '\0' });
+                        port.Description = port_item.Data.ToString().Trim(new char[] { '\0' });
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.3." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.3." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.Type = pot_item.Data.ToString();
+                        port.Type = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.4." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.4." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.Mtu = pot_item.Data.ToString();
+                        port.Mtu = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.5." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.5." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.Speed = pot_item.Data.ToString();
+                        port.Speed = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.6." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.6." + port.Index); });
+                    if (port_item != null)
                     {
                         // Starts at byte 2 to skip the tag and length that ToBytes() puts ahead of
                         // the value. A 6-byte address comes out as six hyphen-separated hex pairs,
                         // such as "00-1A-2B-3C-4D-5E".
-                        port.PhysAddress = BitConverter.ToString(pot_item.Data.ToBytes(), 2);
+                        port.PhysAddress = BitConverter.ToString(port_item.Data.ToBytes(), 2);
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.8." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.8." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.OperStatus = pot_item.Data.ToString();
+                        port.OperStatus = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.10." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.10." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.InOctets = pot_item.Data.ToString();
+                        port.InOctets = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.11." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.11." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.InUcastPkts = pot_item.Data.ToString();
+                        port.InUcastPkts = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.16." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.16." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.OutOctets = pot_item.Data.ToString();
+                        port.OutOctets = port_item.Data.ToString();
                     }
 
-                    pot_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.17." + port.Index); });
-                    if (pot_item != null)
+                    port_item = variables.FirstOrDefault((s) => { return string.Equals(s.Id.ToString(), "1.3.6.1.2.1.2.2.1.17." + port.Index); });
+                    if (port_item != null)
                     {
-                        port.OutUcastPkts = pot_item.Data.ToString();
+                        port.OutUcastPkts = port_item.Data.ToString();
                     }
                 }
             }
