@@ -19,7 +19,7 @@ namespace DRAVEVIA.CIU.NmsContexts
     {
         public const int ALARMS_LENGTH = 200;
 
-        private DRAVEVIA.CIU.Configuration.NmsSettings m_Settings;
+        private NmsSettings m_Settings;
         private readonly NmsEntityManager m_CameraManager;
         private readonly NmsEntityManager m_SwitchManager;
         private readonly NmsEntityManager m_ComputerManager;
@@ -48,7 +48,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 
             public string Serialize()
             {
-                return Newtonsoft.Json.JsonConvert.SerializeObject(this);
+                return JsonConvert.SerializeObject(this);
             }
         }
 
@@ -86,7 +86,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             if (m_IsInitialized) throw new Exception("Already initialized.");
 
             m_Logger.Info("Load settings...");
-            m_Settings = DRAVEVIA.CIU.Configuration.NmsSettings.Load(Path.Combine(FileUtils.AppDirectory, "appsettings.config"));
+            m_Settings = NmsSettings.Load(Path.Combine(FileUtils.AppDirectory, "appsettings.config"));
 
             // The global equipment identity is set from settings before the channel and entities
             // are built, so they can use it.
@@ -244,12 +244,12 @@ namespace DRAVEVIA.CIU.NmsContexts
 
             // Camera forcing is checked first. If an index is configured for both cameras and
             // computers, it is treated as a camera.
-            if (m_Settings.Forcing.IsCameraForcing((int)m_MsgForce.Index))
+            if (m_Settings.Forcing.IsCameraForcing(m_MsgForce.Index))
             {
                 m_Logger.Info($"Force camera: {m_MsgForce.Index}-{m_MsgForce.Value}.");
                 ForceCamera(m_MsgForce.Index, m_MsgForce.Value);
             }
-            else if (m_Settings.Forcing.IsComputerForcing((int)m_MsgForce.Index))
+            else if (m_Settings.Forcing.IsComputerForcing(m_MsgForce.Index))
             {
                 m_Logger.Info($"Force computer: {m_MsgForce.Index}-{m_MsgForce.Value}.");
                 ForceComputer(m_MsgForce.Index, m_MsgForce.Value);

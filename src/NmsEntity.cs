@@ -306,7 +306,7 @@ namespace DRAVEVIA.CIU.NmsContexts
             }
             else
             {
-                throw new System.Exception($"Invalid snmp version config of {m_Version}.");
+                throw new Exception($"Invalid snmp version config of {m_Version}.");
             }
         }
 
@@ -546,7 +546,7 @@ namespace DRAVEVIA.CIU.NmsContexts
         #region 获取ISnmpUser实体
         private static Levels GetLevels(bool authentication, bool privacy)
         {
-            Levels level = Lextm.SharpSnmpLib.Levels.Reportable;
+            Levels level = Levels.Reportable;
             if (authentication)
                 level |= Levels.Authentication;
             if (privacy)
@@ -569,10 +569,9 @@ namespace DRAVEVIA.CIU.NmsContexts
                 return new DefaultPrivacyProvider(auth);
             }
 
-            var priv = DESPrivacyProvider.IsSupported ?
-                (IPrivacyProvider)new DESPrivacyProvider(new OctetString(privPhrase), auth) :
+            return DESPrivacyProvider.IsSupported ?
+                new DESPrivacyProvider(new OctetString(privPhrase), auth) :
                 throw new Exception("DES (ECB) is not supported.");
-            return priv;
         }
 
         private static IAuthenticationProvider GetAuthenticationProviderByName(string authentication, string phrase)
