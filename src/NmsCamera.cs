@@ -132,7 +132,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 			var alarms = Alarms.Null;
 
 			// Any NetworkState other than 1 raises the network alarm.
-			if (1 != data.NetworkState)
+			if (NETWORK_CONNECTED != data.NetworkState)
 			{
 				alarms |= Alarms.NetworkFailed;
 			}

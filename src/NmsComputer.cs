@@ -374,7 +374,7 @@ namespace DRAVEVIA.CIU.NmsContexts
 		{
 			var alarms = Alarms.Null;
 
-			if(1 != data.NetworkState)
+			if(NETWORK_CONNECTED != data.NetworkState)
 			{
 				alarms |= Alarms.NetworkFailed;
 			}

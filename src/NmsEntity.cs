@@ -561,10 +561,10 @@ namespace DRAVEVIA.CIU.NmsContexts
                 throw new Exception("User name need to be specified for v3.");
             }
 
-            var auth = ((int)level & 1) == 1 ?
+            var auth = (level & Levels.Authentication) == Levels.Authentication ?
                 GetAuthenticationProviderByName(authentication, authPhrase) :
                 DefaultAuthenticationProvider.Instance;
-            if (((int)level & 2) != 2) // no priv
+            if ((level & Levels.Privacy) != Levels.Privacy) // no priv
             {
                 return new DefaultPrivacyProvider(auth);
             }

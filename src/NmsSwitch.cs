@@ -44,11 +44,11 @@ namespace DRAVEVIA.CIU.NmsContexts
 
         #region Static
         /// <summary>
-        /// Left at its default of 0; this is the mode written to switch port power off.
+        /// The mode written to switch port power off.
         /// </summary>
-        private int POE_MODE_CLOSE;
-        private int POE_MODE_NaN = -1;
-        private int POE_MODE_START_PLUS = 2;
+        private const int POE_MODE_CLOSE = 0;
+        private const int POE_MODE_NaN = -1;
+        private const int POE_MODE_START_PLUS = 2;
         #endregion
 
         #region Constructor/Destructor
@@ -274,7 +274,7 @@ namespace DRAVEVIA.CIU.NmsContexts
         private byte ComputeAlarms(NmsMsgBody_SWITCH data)
         {
             Alarms alarms = Alarms.Null;
-            if (data.NetworkState != 1)
+            if (data.NetworkState != NETWORK_CONNECTED)
             {
                 alarms |= Alarms.NetworkFailed;
                 return (byte)alarms;

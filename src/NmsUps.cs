@@ -157,7 +157,7 @@ namespace DRAVEVIA.CIU.NmsContexts
         private byte ComputeAlarms(NmsMsgBody_UPS data)
         {
             Alarms alarms = Alarms.Null;
-            if (data.NetworkState != 1)
+            if (data.NetworkState != NETWORK_CONNECTED)
             {
                 alarms |= Alarms.NetworkFailed;
                 return (byte)alarms;
